@@ -237,8 +237,8 @@ namespace libDataProvider
             }
             catch (SqlException e)
             {
-                // The table may already be created but only partly filled here. The method still
-                // returns it, not null.
+                // The table may already be created but only partly filled here, so it is dropped.
+                dataTable = null;
                 Error = e.Message;
             }
             finally {
@@ -279,6 +279,7 @@ namespace libDataProvider
             }
             catch (SqlException e)
             {
+                dataTable = null;
                 Error = e.Message;
             }
             finally

@@ -1,0 +1,1 @@
+SELECT Id, Name, Price FROM Products ORDER BY Id;

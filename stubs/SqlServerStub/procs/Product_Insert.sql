@@ -1,0 +1,1 @@
+INSERT INTO Products (Name, Price) VALUES (@Name, @Price);
