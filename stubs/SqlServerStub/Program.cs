@@ -27,9 +27,7 @@ namespace SqlServerStub
         /// Nhận kết nối trên listener và phục vụ mỗi kết nối trên một luồng riêng
         public static void Serve(TcpListener listener, string folder)
         {
-            lock (Db)
-                if (Db.State != System.Data.ConnectionState.Open)
-                    Db.Open();
+            Db.Open();
             listener.Start();
             while (true)
             {
