@@ -57,8 +57,7 @@ namespace SqlServerStub
                             Rpc(m, w, folder);
                         else
                         {
-                            Error(w, 50000, "Only PRELOGIN, LOGIN7 and RPC requests are supported.");
-                            Done(w, 0xFD, 0x02, 0);
+                            Error(w, 0xFD, 50000, "Only PRELOGIN, LOGIN7 and RPC requests are supported.");
                         }
                         Send(s, o.ToArray());
                     }
@@ -125,8 +124,7 @@ namespace SqlServerStub
             string file = Path.Combine(folder, name + ".sql");
             if (!File.Exists(file))
             {
-                Error(w, 2812, $"Could not find stored procedure '{name}'.");
-                Done(w, 0xFE, 0x02, 0);
+                Error(w, 0xFE, 2812, $"Could not find stored procedure '{name}'.");
                 return;
             }
             try
@@ -155,8 +153,7 @@ namespace SqlServerStub
             }
             catch (Exception e)
             {
-                Error(w, 50000, e.Message);
-                Done(w, 0xFE, 0x02, 0);
+                Error(w, 0xFE, 50000, e.Message);
             }
         }
 
@@ -235,7 +232,8 @@ namespace SqlServerStub
             Done(w, 0xFE, 0x10, rows.Count);
         }
 
-        static void Error(BinaryWriter w, int number, string message)
+        // ERROR then DONE or DONEPROC (token) with status 0x02
+        static void Error(BinaryWriter w, byte token, int number, string message)
         {
             w.Write((byte)0xAA);
             w.Write((ushort)(14 + 2 * message.Length));
@@ -245,6 +243,7 @@ namespace SqlServerStub
             w.Write(Encoding.Unicode.GetBytes(message));
             w.Write(new byte[] { 0, 0 });
             w.Write(1);
+            Done(w, token, 0x02, 0);
         }
 
         static void Done(BinaryWriter w, byte token, ushort status, long count)
