@@ -128,28 +128,37 @@ namespace libDataProvider
         /// --------------------------------------------------------------------------------
         public bool SqlExcuteNonQueryTest(string procName, params SqlParameter[] sqlParameters)
         {
-            if (OpenConnect())
+            try
             {
-                SqlCommand cmd = _connection.CreateCommand();
+                if (OpenConnect())
+                {
+                    SqlCommand cmd = _connection.CreateCommand();
 
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = procName;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = procName;
 
-                // A params array is null only when the caller passes null explicitly. Calling with
-                // no arguments gives an empty array, which adds nothing.
-                if (sqlParameters != null)
-                    cmd.Parameters.AddRange(sqlParameters);
+                    // A params array is null only when the caller passes null explicitly. Calling with
+                    // no arguments gives an empty array, which adds nothing.
+                    if (sqlParameters != null)
+                        cmd.Parameters.AddRange(sqlParameters);
 
-                cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
 
-                // Error is cleared only after the procedure runs, so it holds the message from the
-                // most recent failure until the next success.
-                Error = "";
+                    // Error is cleared only after the procedure runs, so it holds the message from the
+                    // most recent failure until the next success.
+                    Error = "";
 
-                return true;
+                    return true;
+                }
+                else
+                    return false;
             }
-            else
-                return false;
+            finally
+            {
+                // Closes the connection whether the procedure succeeded or threw; the exception
+                // still reaches the caller.
+                CloseConnect();
+            }
         }
 
         /// --------------------------------------------------------------------------------
